@@ -8,6 +8,8 @@ using System.Text.RegularExpressions;
 
 namespace BRISANIA.FileSecurity
 {
+    using System.Security.AccessControl;
+
     /// <summary>
     /// Provides methods for managing access rights within the file and directory system.
     /// </summary>
