@@ -17,7 +17,7 @@ namespace BRISANIA.FileSecurity.Example
 
             string cleaned = WelvoRix.SanitizePath(args[0], '_');
             Console.WriteLine(string.Format("SanitizePath: {0}", cleaned));
-            Console.WriteLine(string.Format("IsPathValid: {0}", WelvoRix.IsPathValid(cleaned)));
+            Console.WriteLine(string.Format("IsPathValid: {0}", WelvoRix.IsPathValid(args[0])));
             try
             {
                 foreach (string line in WelvoRix.DumpSecurity(args[0]))

@@ -43,17 +43,18 @@ namespace BRISANIA.FileSecurity
         }
 
         /// <summary>
-        /// Throws on a null path. The folder checks use Contains, so a path that has the Windows,
-        /// internet-cache or cookies folder anywhere in it is rejected, not just one that starts
-        /// with it. Any path starting with '.', ';', ':', '\' or '/' is rejected, which turns away
-        /// all relative "." forms and rooted forms that lack a drive.
+        /// Throws on a null path. The folder checks ignore case and look anywhere in the path, so a
+        /// path that has the Windows, internet-cache or cookies folder anywhere in it is rejected,
+        /// not just one that starts with it. Any path starting with '.', ';', ':', '\' or '/' is
+        /// rejected, which turns away all relative "." forms and rooted forms that lack a drive, and
+        /// so is any path with a ".." segment.
         /// </summary>
         public static bool IsPathValid(string filepath)
         {
             // Make sure the file isn't a system or internet cache file
-            if (filepath.Contains(Environment.GetFolderPath(Environment.SpecialFolder.Windows)) ||
-                filepath.Contains(Environment.GetFolderPath(Environment.SpecialFolder.InternetCache)) ||
-                filepath.Contains(Environment.GetFolderPath(Environment.SpecialFolder.Cookies)))
+            if (filepath.IndexOf(Environment.GetFolderPath(Environment.SpecialFolder.Windows), StringComparison.OrdinalIgnoreCase) >= 0 ||
+                filepath.IndexOf(Environment.GetFolderPath(Environment.SpecialFolder.InternetCache), StringComparison.OrdinalIgnoreCase) >= 0 ||
+                filepath.IndexOf(Environment.GetFolderPath(Environment.SpecialFolder.Cookies), StringComparison.OrdinalIgnoreCase) >= 0)
                 return false;
 
             /// Check that the filepath contains no illegal characters.
@@ -65,7 +66,8 @@ namespace BRISANIA.FileSecurity
             if (filepath.StartsWith(".") || filepath.StartsWith(Path.PathSeparator.ToString()) ||
                 filepath.StartsWith(Path.VolumeSeparatorChar.ToString()) ||
                 filepath.StartsWith(Path.DirectorySeparatorChar.ToString()) ||
-                filepath.StartsWith(Path.AltDirectorySeparatorChar.ToString()))
+                filepath.StartsWith(Path.AltDirectorySeparatorChar.ToString()) ||
+                Array.IndexOf(filepath.Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), "..") >= 0)
                 return false;
 
             /// And we also shouldn't allow the "\\" or "\ \" pattern to be in the filepath
@@ -175,9 +177,6 @@ namespace BRISANIA.FileSecurity
 
         public static List<string> DumpSecurity(string fileName)
         {
-            // The path that gets checked, read and printed is the cleaned one. A name with chars
-            // outside the kept set therefore points at a different path from the one passed in.
-            fileName = CleanString(fileName, '_');
             if (IsPathValid(fileName) == false)
                 throw new Exception("Path contains invalid chars or is of invalid format");
 
@@ -193,7 +192,7 @@ namespace BRISANIA.FileSecurity
         }
 
         /// <summary>
-        /// Unlike the file variant, this method does not clean or check the path before reading it.
+        /// Unlike the file variant, this method does not check the path before reading it.
         /// </summary>
         public static bool GetDirSecurityAllUsers(string path)
         {
@@ -204,7 +203,6 @@ namespace BRISANIA.FileSecurity
         }
         public static bool GetFileSecurityAllUsers(string filePath)
         {
-            filePath = CleanString(filePath, '_');
             if (IsPathValid(filePath) == false)
                 throw new Exception("Path contains invalid chars or is of invalid format");
 
@@ -215,7 +213,6 @@ namespace BRISANIA.FileSecurity
 
         private static void AddFileSecurity(string fileName, string account, FileSystemRights rights, AccessControlType controlType)
         {
-            fileName = CleanString(fileName, '_');
             if (IsPathValid(fileName) == false)
                 throw new Exception("Path contains invalid chars or is of invalid format");
 
@@ -255,8 +252,7 @@ namespace BRISANIA.FileSecurity
                 /// Add the FileSystemAccessRule to the security settings.
                 dirSecurity.AddAccessRule(fullControl);
 
-                // A failure while writing the access list is only traced, never thrown, so callers
-                // cannot tell that the rule was not applied.
+                // A failure while writing the access list is traced and thrown on to the caller.
                 try
                 {
                     /// Set the new access settings.  
@@ -266,6 +262,7 @@ namespace BRISANIA.FileSecurity
                 {
                     System.Diagnostics.Trace.WriteLine(ex.Message);
                     System.Diagnostics.Trace.WriteLine(ex.InnerException?.Message);
+                    throw;
                 }
             }
         }
@@ -319,7 +316,6 @@ namespace BRISANIA.FileSecurity
 
         public static void RemoveFileSecurity(string fileName, string account, FileSystemRights rights, AccessControlType controlType)
         {
-            fileName = CleanString(fileName, '_');
             if (IsPathValid(fileName) == false)
                 throw new Exception("Path contains invalid chars or is of invalid format");
 
@@ -331,15 +327,15 @@ namespace BRISANIA.FileSecurity
         }
 
         /// <summary>
-        /// Unlike RemoveFileSecurity, this method does not clean or check the path. Any failure
+        /// Unlike RemoveFileSecurity, this method does not check the path. Any failure
         /// while writing is thrown to the caller.
         /// </summary>
         public static void RemoveDirectorySecurity(string directory, string account, FileSystemRights rights, AccessControlType controlType)
         {
             DirectorySecurity dirSecurity = Directory.GetAccessControl(directory);
     
-            /// Remove the FileSystemAccessRule from the security settings.
-            dirSecurity.RemoveAccessRule(new FileSystemAccessRule(account, rights, controlType));
+            /// Remove the FileSystemAccessRule, with the inheritance AddDirectorySecurity gives it.
+            dirSecurity.RemoveAccessRule(new FileSystemAccessRule(account, rights, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, controlType));
 
             /// Set the new access settings.
             Directory.SetAccessControl(directory, dirSecurity);
