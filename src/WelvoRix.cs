@@ -229,28 +229,28 @@ namespace BRISANIA.FileSecurity
             AuthorizationRuleCollection existingRules = dirSecurity.GetAccessRules(true, true, typeof(NTAccount));
             // Stays true only while no existing rule has the same account (compared without case)
             // and exactly the same rights. In that case a new rule is added.
-            bool found = true;
+            bool notFound = true;
             foreach (FileSystemAccessRule existingRule in existingRules)
             {
                 if (string.Compare(account, existingRule.IdentityReference.Value, true) == 0 &&
                     existingRule.FileSystemRights == rights)
                 {
-                    found = false;
+                    notFound = false;
                     break;
                 }
             }
 
             /// only add security rule if necessary
-            if (found)
+            if (notFound)
             {
                 // Rules added here are inherited by both subfolders and files, so they reach
                 // everything below the directory.
-                InheritanceFlags iNoFlags = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
-                PropagationFlags pNoFlags = PropagationFlags.None;
-                FileSystemAccessRule fullControl = new FileSystemAccessRule(account, rights, iNoFlags, pNoFlags, controlType);
+                InheritanceFlags inheritFlags = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
+                PropagationFlags propagationFlags = PropagationFlags.None;
+                FileSystemAccessRule accessRule = new FileSystemAccessRule(account, rights, inheritFlags, propagationFlags, controlType);
 
                 /// Add the FileSystemAccessRule to the security settings.
-                dirSecurity.AddAccessRule(fullControl);
+                dirSecurity.AddAccessRule(accessRule);
 
                 // A failure while writing the access list is traced and thrown on to the caller.
                 try
