@@ -3,7 +3,6 @@ using System.IO;
 using System.Text;
 using System.Collections.Generic;
 using System.Security.Principal;
-using System.Security.AccessControl;
 using System.Text.RegularExpressions;
 
 namespace BRISANIA.FileSecurity
@@ -196,7 +195,7 @@ namespace BRISANIA.FileSecurity
         /// </summary>
         public static bool GetDirSecurityAllUsers(string path)
         {
-            /// GetAccessControl(string path) must have progam authority to execute this function
+            /// GetAccessControl(string path) must have program authority to execute this function
             DirectorySecurity ds = Directory.GetAccessControl(path);
             AuthorizationRuleCollection rules = ds.GetAccessRules(true, true, typeof(NTAccount));
             return CheckAllUsersRules(rules);
@@ -360,7 +359,7 @@ namespace BRISANIA.FileSecurity
             NTAccount everyone = worldSid.Translate(typeof(NTAccount)) as NTAccount;
             if (everyone == null)
                 return string.Empty;
-            return (everyone.ToString());
+            return everyone.ToString();
         }
 
         /// <summary>
