@@ -44,9 +44,9 @@ namespace BRISANIA.FileSecurity
         /// <summary>
         /// Throws on a null path. The folder checks ignore case, and a path that has the Windows,
         /// internet-cache or cookies folder anywhere in it is rejected, not just one that starts
-        /// with it. Any path starting with '.', ';', ':', '\' or '/' is
-        /// rejected, which turns away all relative "." forms and rooted forms that lack a drive, and
-        /// so is any path with a ".." segment.
+        /// with it. Any path starting with '.', ';', ':', '\' or '/' is rejected, which turns away
+        /// all relative "." forms and rooted forms that lack a drive, and so is any path with a ".."
+        /// segment.
         /// </summary>
         public static bool IsPathValid(string filepath)
         {
